@@ -72,6 +72,16 @@ namespace RalsaLia.Core
             return gate;
         }
 
+        /// <summary>
+        /// Short form for a prefix-only gate with the strict foreign-patch check. A required gate
+        /// changes the game's cadence, so Conservative Mode disables it; required: false marks an
+        /// equivalent cache gate that stays on.
+        /// </summary>
+        internal PatchRuntimeGate Install(string name, MethodBase target, MethodInfo prefix, ConfigEntry<bool> enabled, bool required = true)
+        {
+            return Install(name, target, prefix, null, enabled, true, required);
+        }
+
         internal void RefreshAll()
         {
             for (int i = 0; i < gates.Count; i++)

@@ -10,6 +10,19 @@ namespace RalsaLia.Patches
         private static PatchRuntimeGate awake;
         private static PatchRuntimeGate destroy;
 
+        /// <summary>
+        /// True while the rebuild, enable and destroy gates are all enabled, the same condition
+        /// RebuildPrefix checks before a restore.
+        /// </summary>
+        internal static bool CanManage
+        {
+            get
+            {
+                return rebuild != null && rebuild.Enabled && awake != null && awake.Enabled &&
+                       destroy != null && destroy.Enabled;
+            }
+        }
+
         internal static void Install(PatchInstaller installer)
         {
             // Without a supported field layout none of the three patches is installed.
