@@ -22,6 +22,13 @@ namespace UnityEngine
         public static int processorCount => Environment.ProcessorCount;
     }
 
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.WriteLine("Error: " + message);
+    }
+
     public static class Screen
     {
         public static int width { get; set; } = 1920;

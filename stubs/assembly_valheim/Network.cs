@@ -1,7 +1,11 @@
 // Plain stand-in for the game's network objects (assembly_valheim, publicized): the session
-// (ZNet), the prefab scene, object views and their ZDO data. It keeps values in memory and has no
-// transport. Not the game's code.
+// (ZNet) with its peers, RPC links and packages, the prefab scene, object views and their ZDO data.
+// A link is an in-memory pair of RPC endpoints inside one process; a sent package is delivered on
+// the receiver's next frame. Not the game's code.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -23,16 +27,127 @@ public static class StringExtensionMethods
     }
 }
 
+public class ZPackage
+{
+    private readonly MemoryStream stream;
+    private readonly BinaryWriter writer;
+    private readonly BinaryReader reader;
+
+    public ZPackage() : this(new byte[0]) { }
+    public ZPackage(byte[] data)
+    {
+        stream = new MemoryStream();
+        stream.Write(data, 0, data.Length);
+        stream.Position = 0;
+        writer = new BinaryWriter(stream);
+        reader = new BinaryReader(stream);
+    }
+
+    public void Write(int value) => writer.Write(value);
+    public void Write(bool value) => writer.Write(value);
+    public void Write(string value) => writer.Write(value);
+    public int ReadInt() => reader.ReadInt32();
+    public bool ReadBool() => reader.ReadBoolean();
+    public string ReadString() => reader.ReadString();
+    public byte[] GetArray() => stream.ToArray();
+}
+
+/// <summary>One end of a connection: named handlers, and a queue of packages from the other end.</summary>
+public class ZRpc
+{
+    private readonly Dictionary<string, Action<ZRpc, ZPackage>> handlers = new Dictionary<string, Action<ZRpc, ZPackage>>();
+    private readonly Queue<KeyValuePair<string, byte[]>> inbox = new Queue<KeyValuePair<string, byte[]>>();
+    internal ZRpc m_remote;
+
+    public static void Link(out ZRpc a, out ZRpc b)
+    {
+        a = new ZRpc();
+        b = new ZRpc { m_remote = a };
+        a.m_remote = b;
+    }
+
+    public bool IsConnected() => m_remote != null;
+    public void Register(string method, Action<ZRpc, ZPackage> handler) => handlers[method] = handler;
+    public void Invoke(string method, ZPackage package) => m_remote?.inbox.Enqueue(new KeyValuePair<string, byte[]>(method, package.GetArray()));
+
+    /// <summary>Delivers the queued packages to their handlers; one without a handler is dropped.</summary>
+    public void Update()
+    {
+        while (inbox.Count > 0 && m_remote != null)
+        {
+            var message = inbox.Dequeue();
+            if (handlers.TryGetValue(message.Key, out var handler)) handler(this, new ZPackage(message.Value));
+        }
+    }
+}
+
+public class ZNetPeer
+{
+    public ZRpc m_rpc;
+    public ZNet m_remoteNet;
+    public bool m_ready;
+}
+
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public bool m_isServer = true;
     public bool m_isDedicated;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
+
+    /// <summary>The transport's part: links this client to a server and starts the handshake.</summary>
+    public void Connect(ZNet server)
+    {
+        ZRpc.Link(out var clientRpc, out var serverRpc);
+        var toServer = new ZNetPeer { m_rpc = clientRpc, m_remoteNet = server };
+        OnNewConnection(toServer);
+        server.OnNewConnection(new ZNetPeer { m_rpc = serverRpc, m_remoteNet = this });
+        clientRpc.Invoke("PeerInfo", new ZPackage());
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnNewConnection(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        if (IsServer()) peer.m_rpc.Register("PeerInfo", RPC_PeerInfo);
+    }
+
+    /// <summary>The last handshake step on the server: the client is now in the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        var peer = GetPeer(rpc);
+        if (peer != null) peer.m_ready = true;
+    }
+
+    public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
+
+    /// <summary>Closes the connection; the other side loses its peer too.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect(ZNetPeer peer)
+    {
+        if (!m_peers.Remove(peer)) return;
+        var remoteRpc = peer.m_rpc.m_remote;
+        // What was sent before the close still arrives.
+        remoteRpc?.Update();
+        peer.m_rpc.m_remote = null;
+        if (peer.m_remoteNet != null && remoteRpc != null)
+        {
+            var remotePeer = peer.m_remoteNet.GetPeer(remoteRpc);
+            remoteRpc.m_remote = null;
+            if (remotePeer != null) peer.m_remoteNet.Disconnect(remotePeer);
+        }
+    }
+
+    private void Update()
+    {
+        foreach (var peer in m_peers.ToArray()) peer.m_rpc.Update();
+    }
 }
 
 public class ZNetScene : MonoBehaviour

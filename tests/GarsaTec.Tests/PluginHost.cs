@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using RalsaLia;
@@ -24,13 +25,21 @@ namespace GarsaTec.Tests
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "garsatec-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllLines(Path.Combine(Paths.ConfigPath, Launch.PluginGuid + ".cfg"), settings);
+            // The game starts a plug-in once a process; a test starts it again, so the server
+            // sync of the last start goes first.
+            typeof(RalsaLia.Networking.ServerConfigBridge).GetField("sync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ((System.Collections.IList)typeof(ServerSync.ConfigSync).GetField("Instances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             StandInHost.CreateWorld(batchMode);
             StandInHost.LoadPlugins(typeof(Launch).Assembly);
             Plugin = (Launch)StandInHost.Plugins[0];
-            var logger = (ManualLogSource)typeof(BaseUnityPlugin).GetProperty("Logger", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Plugin);
+            var logger = (ManualLogSource)typeof(BaseUnityPlugin).GetProperty("Logger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
             logger.LogEvent += (_, e) => Log.Add("[" + e.Level + "] " + e.Data);
         }
 
         public void Dispose() => StandInHost.Stop();
+
+        /// <summary>True while Harmony lists the plug-in as an owner of the method.</summary>
+        protected static bool Patched(Type type, string method) =>
+            HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(type, method))?.Owners.Contains(Launch.PluginGuid) == true;
     }
 }
