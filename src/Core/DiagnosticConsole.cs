@@ -234,7 +234,7 @@ namespace RalsaLia.Core
             StringBuilder s = new StringBuilder(4096);
             s.AppendLine("# GarsaTec diagnostics");
             s.AppendLine("report_schema=BCO-DIAG-1");
-            s.AppendLine("version=0.2.7");
+            s.AppendLine("version=" + Launch.PluginVersion);
             s.AppendLine("utc=" + DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
             s.AppendLine("mode=" + kind);
             s.AppendLine("durationSeconds=" + duration.ToString("0.000", CultureInfo.InvariantCulture));

@@ -15,6 +15,8 @@ public class ArmorStand : MonoBehaviour
     public int m_visualUpdates;
     public int m_clothChecks;
 
+    public void Awake() => m_nview = GetComponent<ZNetView>();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVisual() => m_visualUpdates++;
 
@@ -37,6 +39,8 @@ public class ItemStand : MonoBehaviour
     public ZNetView m_nview;
     public int m_visualUpdates;
 
+    public void Awake() => m_nview = GetComponent<ZNetView>();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVisual() => m_visualUpdates++;
 }
@@ -47,6 +51,8 @@ public class PrivateArea : MonoBehaviour
     public bool m_flashAvailable;
     public bool m_emissionOn;
     public int m_statusUpdates;
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
 
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
 
@@ -65,6 +71,8 @@ public class TeleportWorld : MonoBehaviour
     public bool m_hadTarget;
     public float m_colorAlpha;
     public int m_updates;
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
 
     /// <summary>Fades the portal emission toward 1 while it has a target, toward 0 without.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -86,6 +94,8 @@ public class VisEquipment : MonoBehaviour
     public int m_rightItemQuality, m_rightBackItemQuality, m_shoulderItemQuality, m_leftItemQuality, m_leftBackItemQuality;
     public GameObject m_beardItemInstance, m_hairItemInstance;
     public int m_visualsUpdates, m_equipmentUpdates, m_colorUpdates;
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVisuals()
@@ -112,6 +122,8 @@ public class Smelter : MonoBehaviour
     public bool m_active;
     public int m_stateUpdates;
 
+    public void Awake() => m_nview = GetComponent<ZNetView>();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState()
     {
@@ -132,6 +144,8 @@ public class Fireplace : MonoBehaviour
     public int m_stateUpdates;
     public bool m_fireVisible;
 
+    public void Awake() => m_nview = GetComponent<ZNetView>();
+
     public bool IsBurning() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f && (!m_canTurnOff || m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) == 1);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -145,6 +159,8 @@ public class Fireplace : MonoBehaviour
 public class CookingStation : MonoBehaviour
 {
     public class ItemSlot { public GameObject m_stackedItem; }
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
 
     public ZNetView m_nview;
     public ItemSlot[] m_slots = { new ItemSlot(), new ItemSlot() };
@@ -175,7 +191,11 @@ public class CraftingStation : MonoBehaviour
     public int m_customUpdates;
     public static int s_rangeQueries;
 
-    public void Awake() => m_allStations.Add(this);
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_allStations.Add(this);
+    }
     public void OnEnable() => Instances.Add(this);
     public void OnDisable() => Instances.Remove(this);
     public void OnDestroy() => m_allStations.Remove(this);
@@ -505,6 +525,8 @@ public class LineConnect : MonoBehaviour
     public LineRenderer m_lineRenderer;
     public bool m_hideIfNoConnection = true;
     public int m_lateUpdates;
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
 
     /// <summary>Shows the line only while the object has a connection target.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
