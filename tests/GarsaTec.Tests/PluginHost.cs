@@ -38,6 +38,12 @@ namespace GarsaTec.Tests
 
         public void Dispose() => StandInHost.Stop();
 
+        protected const string Diagnostics = "[9 Diagnostics]\nRuntime Statistics = true";
+        protected const string ConservativeOff = "[0 General]\nConservative Mode = false";
+
+        /// <summary>The one object of this kind that the world holds.</summary>
+        protected static T Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>()[0];
+
         /// <summary>True while Harmony lists the plug-in as an owner of the method.</summary>
         protected static bool Patched(Type type, string method) =>
             HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(type, method))?.Owners.Contains(Launch.PluginGuid) == true;
