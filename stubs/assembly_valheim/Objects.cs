@@ -152,7 +152,9 @@ public class Fireplace : MonoBehaviour
     public void UpdateState()
     {
         m_stateUpdates++;
-        m_fireVisible = IsBurning() && !m_wet;
+        // A fire that can be turned off goes out when it gets wet.
+        if (IsBurning() && m_wet && m_canTurnOff && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_state, 0);
+        m_fireVisible = IsBurning();
     }
 }
 
