@@ -327,14 +327,32 @@ public class LightLod : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy() => m_lights.Remove(this);
 
-    /// <summary>The game's per-light loop: switches the light by the camera distance each step.</summary>
+    /// <summary>
+    /// The game's per-light loop: fades the light's range (and its shadow strength) toward its
+    /// base value inside its distance from the player, toward 0 beyond it, and switches it off at 0.
+    /// </summary>
     public IEnumerator UpdateLoop()
     {
         while (true)
         {
-            var camera = Utils.GetMainCamera();
-            if (camera != null && m_light != null && m_lightLod)
-                m_light.enabled = Vector3.Distance(camera.transform.position, transform.position) < m_lightDistance;
+            var player = Player.m_localPlayer;
+            if (player != null && m_light != null)
+            {
+                float distance = Vector3.Distance(player.transform.position, transform.position);
+                float step = Time.deltaTime;
+                if (m_lightLod)
+                {
+                    bool near = distance < m_lightDistance && (m_lightLimit < 0 || m_lightPrio < m_lightLimit);
+                    m_light.range = near ? Mathf.Min(m_baseRange, m_light.range + step * m_baseRange) : Mathf.Max(0f, m_light.range - step * m_baseRange);
+                    m_light.enabled = m_light.range > 0f;
+                }
+                if (m_shadowLod)
+                {
+                    bool near = distance < m_shadowDistance && (m_shadowLimit < 0 || m_lightPrio < m_shadowLimit);
+                    m_light.shadowStrength = near ? Mathf.Min(m_baseShadowStrength, m_light.shadowStrength + step * m_baseShadowStrength) : Mathf.Max(0f, m_light.shadowStrength - step * m_baseShadowStrength);
+                    m_light.shadows = m_light.shadowStrength > 0f ? LightShadows.Soft : LightShadows.None;
+                }
+            }
             yield return null;
         }
     }

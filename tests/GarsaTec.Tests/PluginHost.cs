@@ -28,6 +28,7 @@ namespace GarsaTec.Tests
             // The game starts a plug-in once a process; a test starts it again, so the server
             // sync of the last start goes first.
             typeof(RalsaLia.Networking.ServerConfigBridge).GetField("sync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            RalsaLia.Services.LightLodScheduler.SetEnabled(false);
             ((System.Collections.IList)typeof(ServerSync.ConfigSync).GetField("Instances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             StandInHost.CreateWorld(batchMode);
             StandInHost.LoadPlugins(typeof(Launch).Assembly);

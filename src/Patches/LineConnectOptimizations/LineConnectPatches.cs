@@ -79,9 +79,11 @@ namespace RalsaLia.Patches.LineConnectOptimizations
             return true;
         }
 
-        private static void Postfix(LineConnect __instance)
+        private static void Postfix(LineConnect __instance, bool __runOriginal)
         {
-            if (gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null
+            // Harmony runs a postfix after a skipped original too; only a real run is recorded,
+            // else every skip would push the recheck deadline further out.
+            if (!__runOriginal || gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null
                 || (UnityEngine.Object)__instance.m_nview == (UnityEngine.Object)null
                 || !__instance.m_nview.IsValid())
                 return;
