@@ -101,19 +101,24 @@ namespace UnityEngine
         public bool activeInHierarchy => selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
 
+        /// <summary>Activates or deactivates; a component that never woke gets Awake on its first activation, as in Unity.</summary>
         public void SetActive(bool value)
         {
             if (value == selfActive) return;
-            var behaviours = GetComponentsInChildren<Behaviour>(true);
-            var before = new bool[behaviours.Length];
-            for (int i = 0; i < behaviours.Length; i++) before[i] = behaviours[i].enabled && behaviours[i].gameObject.activeInHierarchy;
+            var all = GetComponentsInChildren<Component>(true);
+            var before = new bool[all.Length];
+            for (int i = 0; i < all.Length; i++) before[i] = Live(all[i]);
             selfActive = value;
-            for (int i = 0; i < behaviours.Length; i++)
+            for (int i = 0; i < all.Length; i++)
             {
-                bool after = behaviours[i].enabled && behaviours[i].gameObject.activeInHierarchy;
-                if (before[i] != after) behaviours[i].Call(after ? "OnEnable" : "OnDisable");
+                var c = all[i];
+                if (c.gameObject.activeInHierarchy) c.Wake();
+                bool after = Live(c);
+                if (before[i] != after) c.Call(after ? "OnEnable" : "OnDisable");
             }
         }
+
+        private static bool Live(Component c) => c is Behaviour b && b.enabled && b.gameObject.activeInHierarchy;
 
         /// <summary>Adds a component; a behaviour gets Awake and, while active, OnEnable, as in Unity.</summary>
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -125,7 +130,7 @@ namespace UnityEngine
             components.Add(c);
             if (activeInHierarchy)
             {
-                c.Call("Awake");
+                c.Wake();
                 if (c is Behaviour b && b.enabled) b.Call("OnEnable");
             }
             return c;
@@ -168,7 +173,7 @@ namespace UnityEngine
             foreach (var c in copy.components.ToArray())
             {
                 if (!copy.activeInHierarchy) break;
-                c.Call("Awake");
+                c.Wake();
                 if (c is Behaviour b && b.enabled) b.Call("OnEnable");
             }
             return copy;
@@ -178,7 +183,15 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject gameObjectRef;
+        private bool awoken;
         public GameObject gameObject => gameObjectRef;
+
+        internal void Wake()
+        {
+            if (awoken) return;
+            awoken = true;
+            Call("Awake");
+        }
         public Transform transform => gameObjectRef.transform;
 
         public T GetComponent<T>() where T : class => gameObjectRef.GetComponent<T>();

@@ -279,11 +279,14 @@ public class SiegeMachine : MonoBehaviour { }
 public static class Utils
 {
     public static Camera GetMainCamera() => Camera.main;
+    /// <summary>Times the game's own ChebyshevDistance body ran.</summary>
+    public static int s_chebyshevRuns;
 
     /// <summary>The largest of the axis distances, picked from an array as the game does.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float ChebyshevDistance(Vector3 a, Vector3 b)
     {
+        s_chebyshevRuns++;
         float[] distances = new float[] { Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y), Mathf.Abs(a.z - b.z) };
         float max = distances[0];
         for (int i = 1; i < distances.Length; i++) if (distances[i] > max) max = distances[i];
@@ -298,12 +301,15 @@ public class ItemDrop : MonoBehaviour
     public int m_maxStack = 50;
     public float m_autoStackRange = 4f;
     public static int s_itemMask = 1 << 12;
+    /// <summary>What the last neighbour query returned.</summary>
+    public Collider[] m_lastQuery;
 
     /// <summary>Merges nearby drops of the same item into this one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoStackItems()
     {
         Collider[] hits = Physics.OverlapSphere(transform.position, m_autoStackRange, s_itemMask);
+        m_lastQuery = hits;
         foreach (var hit in hits)
         {
             var other = hit == null ? null : hit.GetComponentInParent<ItemDrop>();
