@@ -160,23 +160,28 @@ public class Heightmap : MonoBehaviour
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 
-    private List<float> m_heights = new List<float>();
-    private int m_width = 32;
-    private float m_scale = 1f;
+    public List<float> m_heights = new List<float>();
+    public int m_width = 32;
+    public float m_scale = 1f;
     public bool m_isDistantLod;
-    private Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
-    private Mesh m_renderMesh;
-    private Bounds m_bounds;
-    private BoundingSphere m_boundingSphere;
-    private MeshFilter m_meshFilter;
+    public Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
+    public Mesh m_renderMesh;
+    public Bounds m_bounds;
+    public BoundingSphere m_boundingSphere;
+    public MeshFilter m_meshFilter;
     /// <summary>Times the game's own mesh rebuild ran.</summary>
     public int m_renderMeshBuilds;
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    private static Material s_material;
 
     public void Awake()
     {
         m_meshFilter = gameObject.GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
-        if (gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>();
+        var renderer = gameObject.GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+        if (s_material == null) s_material = new Material(new Shader("Custom/Heightmap")) { name = "Heightmap" };
+        renderer.sharedMaterials = new[] { s_material };
+        m_renderMesh = new Mesh { name = "Heightmap render mesh" };
+        m_meshFilter.sharedMesh = m_renderMesh;
         m_heights.Clear();
         for (int i = 0; i < (m_width + 1) * (m_width + 1); i++) m_heights.Add(0f);
     }
@@ -198,7 +203,6 @@ public class Heightmap : MonoBehaviour
     public void RebuildRenderMesh()
     {
         m_renderMeshBuilds++;
-        if (m_renderMesh == null) m_renderMesh = new Mesh { name = "Heightmap render mesh" };
         int n = m_width + 1;
         var vertices = new Vector3[n * n];
         float top = 0f;

@@ -29,6 +29,8 @@ namespace GarsaTec.Tests
             // sync of the last start goes first.
             typeof(RalsaLia.Networking.ServerConfigBridge).GetField("sync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             RalsaLia.Services.LightLodScheduler.SetEnabled(false);
+            Terminal.commands.Clear();
+            typeof(RalsaLia.Core.DiagnosticConsole).GetProperty("Registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             ((System.Collections.IList)typeof(ServerSync.ConfigSync).GetField("Instances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             StandInHost.CreateWorld(batchMode);
             StandInHost.LoadPlugins(typeof(Launch).Assembly);
