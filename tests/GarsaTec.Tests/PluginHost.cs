@@ -22,6 +22,12 @@ namespace GarsaTec.Tests
 
         protected void Start(bool batchMode = false, params string[] settings)
         {
+            CreateWorld(batchMode, settings);
+            Load();
+        }
+
+        protected void CreateWorld(bool batchMode, params string[] settings)
+        {
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "garsatec-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllLines(Path.Combine(Paths.ConfigPath, Launch.PluginGuid + ".cfg"), settings);
@@ -33,6 +39,10 @@ namespace GarsaTec.Tests
             typeof(RalsaLia.Core.DiagnosticConsole).GetProperty("Registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             ((System.Collections.IList)typeof(ServerSync.ConfigSync).GetField("Instances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             StandInHost.CreateWorld(batchMode);
+        }
+
+        protected void Load()
+        {
             StandInHost.LoadPlugins(typeof(Launch).Assembly);
             Plugin = (Launch)StandInHost.Plugins[0];
             var logger = (ManualLogSource)typeof(BaseUnityPlugin).GetProperty("Logger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
