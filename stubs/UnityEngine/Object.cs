@@ -46,7 +46,16 @@ namespace UnityEngine
             Live.Remove(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject();
+        /// <summary>A copy; for a component, a copy of its whole GameObject, and the copy's matching component.</summary>
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            if (original is Component c && !(c is Transform))
+            {
+                var copy = (GameObject)c.gameObject.CloneObject();
+                return (T)(Object)copy.components[c.gameObject.components.IndexOf(c)];
+            }
+            return (T)original.CloneObject();
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = Instantiate(original);
@@ -208,7 +217,13 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
 
-        internal Object CloneComponent() => base.CloneObject();
+        internal Object CloneComponent()
+        {
+            var copy = (Component)base.CloneObject();
+            copy.awoken = false;
+            if (copy is MonoBehaviour b) b.coroutines = new List<KeyValuePair<string, IEnumerator>>();
+            return copy;
+        }
 
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -243,7 +258,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<KeyValuePair<string, IEnumerator>> coroutines = new List<KeyValuePair<string, IEnumerator>>();
+        internal List<KeyValuePair<string, IEnumerator>> coroutines = new List<KeyValuePair<string, IEnumerator>>();
 
         public Coroutine StartCoroutine(string methodName)
         {
