@@ -220,9 +220,10 @@ namespace ServerSync
                 return;
             }
             // On a server, a changed value goes to every client in the world.
-            if (session != null && session.IsServer())
-                foreach (var peer in session.m_peers)
-                    if (peer.m_ready) peer.m_rpc.Invoke(Channel, BuildValues());
+            if (session == null || !session.IsServer()) return;
+            var values = BuildValues();
+            foreach (var peer in session.m_peers)
+                if (peer.m_ready) peer.m_rpc.Invoke(Channel, values);
         }
     }
 }

@@ -47,20 +47,16 @@ public class Piece : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        s_radiusQueries++;
-        int ghost = LayerMask.NameToLayer("ghost");
-        foreach (var piece in s_allPieces)
-            if (piece.gameObject.layer != ghost && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
-    }
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) => AddInRadius(s_allPieces, p, radius, pieces);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
+    public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) => AddInRadius(s_allComfortPieces, p, radius, pieces);
+
+    private static void AddInRadius(IEnumerable<Piece> candidates, Vector3 p, float radius, List<Piece> pieces)
     {
         s_radiusQueries++;
         int ghost = LayerMask.NameToLayer("ghost");
-        foreach (var piece in s_allComfortPieces)
+        foreach (var piece in candidates)
             if (piece.gameObject.layer != ghost && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
 }
