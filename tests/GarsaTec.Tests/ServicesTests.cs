@@ -128,6 +128,19 @@ namespace GarsaTec.Tests
             Assert.False(material.enableInstancing);
             Assert.True(swapped.enableInstancing);
             Assert.Contains("restoreSkippedForeignState=1", GpuInstancingService.BuildOwnershipReport());
+
+            Launch.Settings.GpuInstancing.Value = true;
+            StandInHost.RunFrames(5);
+            Assert.True(material.enableInstancing);
+            Launch.Settings.GpuInstancingMaterials.Value = "W";
+            StandInHost.RunFrames(1);
+            Assert.False(material.enableInstancing);
+            Launch.Settings.GpuInstancingMaterials.Value = "M";
+            StandInHost.RunFrames(700);
+            Assert.True(material.enableInstancing);
+            Object.Destroy(ZNetScene.instance.gameObject);
+            StandInHost.RunFrames(1);
+            Assert.False(material.enableInstancing);
         }
 
         [Fact]
