@@ -79,7 +79,6 @@ public static class StandInHost
             UnityEngine.Object.Destroy(plugin.gameObject);
         }
         Plugins.Clear();
-        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>()) UnityEngine.Object.Destroy(go);
         foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>()) UnityEngine.Object.Destroy(go);
         Terminal.m_terminalInitialized = false;
         Player.m_localPlayer = null;

@@ -24,9 +24,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 
     public static class Screen
@@ -197,12 +195,6 @@ namespace UnityEngine
                 if (values[i].remainingLifetime >= 0f) particles.Add(values[i]);
         }
 
-        public int GetParticles(Particle[] values)
-        {
-            int n = Math.Min(values.Length, particles.Count);
-            particles.CopyTo(0, values, 0, n);
-            return n;
-        }
     }
 
     public sealed class Cloth : Component

@@ -291,8 +291,6 @@ namespace UnityEngine
             get => parentRef;
             set { parentRef?.children.Remove(this); parentRef = value; value?.children.Add(this); }
         }
-
-        public void SetParent(Transform value) => parent = value;
     }
 
     /// <summary>

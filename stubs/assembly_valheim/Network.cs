@@ -66,7 +66,6 @@ public class ZRpc
         a.m_remote = b;
     }
 
-    public bool IsConnected() => m_remote != null;
     public void Register(string method, Action<ZRpc, ZPackage> handler) => handlers[method] = handler;
     public void Invoke(string method, ZPackage package) => m_remote?.inbox.Enqueue(new KeyValuePair<string, byte[]>(method, package.GetArray()));
 
