@@ -65,7 +65,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Convert.ChangeType(value.Trim(), SettingType, CultureInfo.InvariantCulture); }
-            catch (FormatException) { }
+            catch (Exception e) when (e is FormatException || e is OverflowException) { }
         }
     }
 

@@ -6,8 +6,9 @@
 // connects; before the server lets it in (ZNet.RPC_PeerInfo) it refuses a client without the mod
 // while ModRequired is set, or one older than MinimumRequiredVersion, and logs why. Otherwise the
 // server sends its synced values and its lock, and sends them again when one changes. The client
-// keeps its own values aside and takes the server's; while the server's lock is on, a local
-// change is put back to the server's value. When the client leaves, its own values come back.
+// keeps its own values aside and takes the server's, and its settings file is not saved meanwhile;
+// while the server's lock is on, a local change is put back to the server's value. When the
+// client leaves, its own values come back.
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -32,6 +33,9 @@ namespace ServerSync
         private OwnConfigEntryBase lockedConfig;
         private ZNet session;
         private bool applyingServerValues;
+        /// <summary>The client's own settings file, not saved while it follows a server, and whether it saved before.</summary>
+        private ConfigFile pausedFile;
+        private bool pausedSave;
 
         /// <summary>True while this client follows a server.</summary>
         public bool IsFollowingServer { get; private set; }
@@ -183,11 +187,9 @@ namespace ServerSync
                     var config = entry.BaseConfig;
                     if (!entry.SynchronizedConfig || !received.TryGetValue(config.Definition.Section + "\n" + config.Definition.Key, out var value)) continue;
                     if (!IsFollowingServer) entry.LocalBaseValue = config.BoxedValue;
+                    if (pausedFile == null) { pausedFile = config.ConfigFile; pausedSave = pausedFile.SaveOnConfigSet; pausedFile.SaveOnConfigSet = false; }
                     serverValues[entry] = value;
-                    bool save = config.ConfigFile.SaveOnConfigSet;
-                    config.ConfigFile.SaveOnConfigSet = false;
                     config.SetSerializedValue(value);
-                    config.ConfigFile.SaveOnConfigSet = save;
                 }
                 IsFollowingServer = true;
                 IsLocked = lockedConfig != null && serverValues.TryGetValue(lockedConfig, out var locked) && bool.TryParse(locked, out var on) && on;
@@ -208,6 +210,10 @@ namespace ServerSync
                 entry.LocalBaseValue = null;
                 entry.BaseConfig.BoxedValue = value;
             }
+            if (pausedFile == null) return;
+            pausedFile.SaveOnConfigSet = pausedSave;
+            if (pausedSave) pausedFile.Save();
+            pausedFile = null;
         }
 
         private void OnLocalChange(OwnConfigEntryBase entry)

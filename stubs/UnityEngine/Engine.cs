@@ -170,7 +170,7 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        private readonly List<Particle> particles = new List<Particle>();
+        private List<Particle> particles = new List<Particle>();
 
         public struct Particle
         {
@@ -195,6 +195,13 @@ namespace UnityEngine
                 if (values[i].remainingLifetime >= 0f) particles.Add(values[i]);
         }
 
+        /// <summary>A copy has its own particles, starting from the original's.</summary>
+        protected override Object CloneObject()
+        {
+            var copy = (ParticleSystem)base.CloneObject();
+            copy.particles = new List<Particle>(particles);
+            return copy;
+        }
     }
 
     public sealed class Cloth : Component

@@ -219,7 +219,7 @@ namespace UnityEngine
 
         internal Object CloneComponent()
         {
-            var copy = (Component)base.CloneObject();
+            var copy = (Component)CloneObject();
             copy.awoken = false;
             if (copy is MonoBehaviour b) b.coroutines = new List<KeyValuePair<string, IEnumerator>>();
             return copy;

@@ -72,14 +72,27 @@ public class TeleportWorld : MonoBehaviour
     public float m_colorAlpha;
     public int m_updates;
 
-    public void Awake() => m_nview = GetComponent<ZNetView>();
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        StartCoroutine("UpdatePortal");
+    }
+
+    /// <summary>Every half second, apart from Update, notes whether the portal's ZDO names a target.</summary>
+    public IEnumerator UpdatePortal()
+    {
+        while (true)
+        {
+            if (m_nview != null && m_nview.IsValid()) m_hadTarget = m_nview.GetZDO().GetString(ZDOVars.s_target) != "";
+            for (float next = Time.time + 0.5f; Time.time < next;) yield return null;
+        }
+    }
 
     /// <summary>Fades the portal emission toward 1 while it has a target, toward 0 without.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         m_updates++;
-        if (m_nview != null && m_nview.IsValid()) m_hadTarget = m_nview.GetZDO().GetString(ZDOVars.s_target) != "";
         m_colorAlpha = Mathf.MoveTowards(m_colorAlpha, m_hadTarget ? 1f : 0f, Time.deltaTime);
     }
 }

@@ -105,6 +105,9 @@ namespace GarsaTec.Tests
             StandInHost.RunFrames(10);
             Assert.Equal(renderer.PositionToChunk(smokes[0].transform.position), smokes[0].RenderChunk);
             Assert.Equal(9, renderer.m_chunkedSmoke[chunk].Count);
+            Assert.Equal(9, renderer.m_chunkedParticleSystems[chunk].particleCount);
+            Assert.Equal(1, renderer.m_chunkedParticleSystems[smokes[0].RenderChunk].particleCount);
+            Assert.Equal(8, renderer.m_chunkedParticles[smokes[0].RenderChunk].Length);
             Assert.Equal(moves + 1, RuntimeStats.SmokeMoveAllocationsAvoided);
         }
 

@@ -41,6 +41,7 @@ namespace GarsaTec.Tests
             Assert.True(Patched(typeof(ArmorStand), "Update"));
             Launch.Settings.ChebyshevNoAlloc.Value = true;
             Assert.False(Launch.Settings.ChebyshevNoAlloc.Value);
+            Assert.Contains("Conservative Mode = true", File.ReadAllText(Path.Combine(Paths.ConfigPath, Launch.PluginGuid + ".cfg")));
 
             server.ServerConfigurationLocked.Value = false;
             StandInHost.RunFrames(1);

@@ -17,5 +17,14 @@ namespace GarsaTec.Tests
             Assert.Contains("first-disabled=[ArmorStand.Update publicized cloth replacement: disabled by Conservative Mode]", Plugin.BuildDiagnosticPatchReport());
             Assert.True(DiagnosticConsole.Registered);
         }
+
+        [Fact]
+        public void ANumberTooLargeForItsSettingKeepsTheDefaultAndTheStartGoesOn()
+        {
+            Start(false, "[4 Continuous Presentation]\nLightLod Checks Per Frame = 99999999999");
+
+            Assert.Equal(512, Launch.Settings.LightLodChecksPerFrame.Value);
+            Assert.True(Patched(typeof(ItemStand), "UpdateVisual"));
+        }
     }
 }

@@ -88,13 +88,9 @@ namespace GarsaTec.Tests
             Assert.Equal(1, portal.m_updates);
 
             portal.m_nview.GetZDO().Set(ZDOVars.s_target, "portal-2");
-            portal.m_hadTarget = true;
-            StandInHost.RunFrames(30);
-            Assert.Equal(31, portal.m_updates);
-            Assert.True(portal.m_colorAlpha > 0.4f && portal.m_colorAlpha < 0.6f);
-            StandInHost.RunFrames(60);
+            StandInHost.RunFrames(120);
             Assert.Equal(1f, portal.m_colorAlpha);
-            Assert.InRange(portal.m_updates, 60, 62);
+            Assert.InRange(portal.m_updates, 61, 63);
         }
 
         [Fact]
