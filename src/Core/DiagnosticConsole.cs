@@ -565,7 +565,7 @@ namespace RalsaLia.Core
                             HarmonyLib.Patches patch = HarmonyLib.Harmony.GetPatchInfo(methods[m]);
                             if (patch == null || patch.Owners == null) continue;
                             foreach (string owner in patch.Owners)
-                                if (owners.ToString().IndexOf(owner, StringComparison.Ordinal) < 0) owners.Append(owner).Append(';');
+                                if ((";" + owners).IndexOf(";" + owner + ";", StringComparison.Ordinal) < 0) owners.Append(owner).Append(';');
                         }
                         catch (Exception e) { owners.Append("ownerError:").Append(e.GetType().Name).Append(';'); }
                     }

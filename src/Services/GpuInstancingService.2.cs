@@ -49,7 +49,7 @@ namespace RalsaLia.Services
         internal static T[] Rent(int minimumLength)
         {
             if (minimumLength <= 0) return new T[0];
-            if (minimumLength > MaximumPooledLength) { created++; return new T[minimumLength]; }
+            if (minimumLength > MaximumPooledLength) { System.Threading.Interlocked.Increment(ref created); return new T[minimumLength]; }
             int size = 1;
             while (size < minimumLength) size <<= 1;
             lock (free)
@@ -62,7 +62,7 @@ namespace RalsaLia.Services
                     return free.Pop();
                 }
             }
-            created++;
+            System.Threading.Interlocked.Increment(ref created);
             return new T[size];
         }
 

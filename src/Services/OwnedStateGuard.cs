@@ -61,7 +61,7 @@ namespace RalsaLia.Services
         internal static T[] Rent(int minimumLength)
         {
             if (minimumLength <= 0) return new T[0];
-            if (minimumLength > MaximumPooledLength) { created++; return new T[minimumLength]; }
+            if (minimumLength > MaximumPooledLength) { System.Threading.Interlocked.Increment(ref created); return new T[minimumLength]; }
             int length = 1;
             while (length < minimumLength) length <<= 1;
             lock (free)
@@ -70,7 +70,7 @@ namespace RalsaLia.Services
                 // even if a longer one lies below it.
                 if (free.Count != 0 && free.Peek().Length >= length) { reused++; return free.Pop(); }
             }
-            created++;
+            System.Threading.Interlocked.Increment(ref created);
             return new T[length];
         }
 

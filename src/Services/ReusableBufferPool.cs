@@ -20,7 +20,7 @@ namespace RalsaLia.Services
         internal static T[] Rent(int minimumLength)
         {
             if (minimumLength <= 0) return new T[0];
-            if (minimumLength > MaximumPooledLength) { created++; return new T[minimumLength]; }
+            if (minimumLength > MaximumPooledLength) { System.Threading.Interlocked.Increment(ref created); return new T[minimumLength]; }
             int size = 1;
             while (size < minimumLength) size <<= 1;
             lock (free)
@@ -29,7 +29,7 @@ namespace RalsaLia.Services
                 // if a deeper one would fit.
                 if (free.Count > 0 && free.Peek().Length >= size) { reused++; return free.Pop(); }
             }
-            created++;
+            System.Threading.Interlocked.Increment(ref created);
             return new T[size];
         }
 
