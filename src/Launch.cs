@@ -41,13 +41,13 @@ using UnityEngine;
 namespace RalsaLia
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("brivovel.beldevio.BrivovelBetterBuild", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibility.BetterBuildGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.Fire.FiresGhettoNetworkMod", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("MidnightsFX.ValheimCommunityPatch", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("brivovel.beldevio.BrivovelRuneRails", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("brivovel.beldevio.BrivovelCharacterCustomization", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("brivovel.beldevio.BrivovelAbsoluteOverhaul", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("brivovel.beldevio.BrivovelMonsterMayhem", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibility.RuneRailsGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibility.CharacterCustomizationGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibility.AbsoluteOverhaulGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibility.MonsterMayhemGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Launch : BaseUnityPlugin
     {
         /// <summary>
@@ -120,7 +120,7 @@ namespace RalsaLia
                     // Headless servers only get the render-call gate.
                     harmony = new Harmony(PluginGuid);
                     patchInstaller = new PatchInstaller(harmony, Settings);
-                    global::RalsaLia.Patches.DedicatedRenderMeshPatches.Install(patchInstaller);
+                    DedicatedRenderMeshPatches.Install(patchInstaller);
                     // Batch mode still schedules periodic RefreshAll calls, which Update performs
                     // without the client-only services.
                     nextCompatibilityCheck = Time.unscaledTime + Settings.CompatibilityRecheckSeconds.Value;
@@ -139,7 +139,7 @@ namespace RalsaLia
                 // the status summaries cover all of them together.
                 patchInstaller = new PatchInstaller(harmony, Settings);
 
-                global::RalsaLia.Services.VanillaCollectionRegistry.Initialize();
+                VanillaCollectionRegistry.Initialize();
 
                 ArmorStandPatches.Install(patchInstaller);
                 ItemStandPatches.Install(patchInstaller);
@@ -231,9 +231,9 @@ namespace RalsaLia
                 // 1 for light LOD, 2 for ZSFX, 3 for GPU instancing.
                 if (DiagnosticBcoTiming.Active)
                 {
-                    long t = DiagnosticBcoTiming.Start();
+                    long refreshStart = DiagnosticBcoTiming.Start();
                     try { RuntimeTuning.Refresh(Settings); patchInstaller.RefreshAll(); RefreshSubsystemOwnership(); }
-                    finally { DiagnosticBcoTiming.End(0, t); }
+                    finally { DiagnosticBcoTiming.End(DiagnosticBcoTiming.Compatibility, refreshStart); }
                 }
                 else
                 {
@@ -245,15 +245,15 @@ namespace RalsaLia
             }
             if (DiagnosticBcoTiming.Active)
             {
-                long t1 = DiagnosticBcoTiming.Start();
+                long lightLodStart = DiagnosticBcoTiming.Start();
                 try { LightLodScheduler.Tick(Time.deltaTime); }
-                finally { DiagnosticBcoTiming.End(1, t1); }
-                long t2 = DiagnosticBcoTiming.Start();
+                finally { DiagnosticBcoTiming.End(DiagnosticBcoTiming.LightLod, lightLodStart); }
+                long audioStart = DiagnosticBcoTiming.Start();
                 try { ZSFXPatches.Tick(now); }
-                finally { DiagnosticBcoTiming.End(2, t2); }
-                long t4 = DiagnosticBcoTiming.Start();
+                finally { DiagnosticBcoTiming.End(DiagnosticBcoTiming.Audio, audioStart); }
+                long instancingStart = DiagnosticBcoTiming.Start();
                 try { GpuInstancingService.Tick(Settings); }
-                finally { DiagnosticBcoTiming.End(3, t4); }
+                finally { DiagnosticBcoTiming.End(DiagnosticBcoTiming.Instancing, instancingStart); }
             }
             else
             {

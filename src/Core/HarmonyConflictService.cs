@@ -30,7 +30,7 @@ namespace RalsaLia.Core
             foreach (var owner in info.Owners)
             {
                 if (string.IsNullOrEmpty(owner)
-                    || owner == "brivovel.beldevio.GarsaTec")
+                    || owner == Launch.PluginGuid)
                 {
                     continue;
                 }

@@ -327,7 +327,7 @@ namespace RalsaLia.Core
                 // If our owner is already on the target, for example from an earlier session
                 // state, the patch is adopted rather than applied again, which would stack
                 // duplicate prefixes.
-                if (HarmonyConflictService.HasOwner(gate.Target, "brivovel.beldevio.GarsaTec"))
+                if (HarmonyConflictService.HasOwner(gate.Target, Launch.PluginGuid))
                 {
                     gate.MarkInstalled();
                     gate.Set(true, null);
@@ -368,14 +368,14 @@ namespace RalsaLia.Core
 
             // Runtime gate is authoritative: if BCO still owns the target, physically
             // remove the exact prefix/postfix so the gate and Harmony owner cannot remain split.
-            if (!HarmonyConflictService.HasOwner(gate.Target, "brivovel.beldevio.GarsaTec"))
+            if (!HarmonyConflictService.HasOwner(gate.Target, Launch.PluginGuid))
             {
                 gate.MarkUninstalled();
                 return;
             }
 
             TryRemoveExactPatchMethods(gate, "runtime disable");
-            bool ownerRemains = HarmonyConflictService.HasOwner(gate.Target, "brivovel.beldevio.GarsaTec");
+            bool ownerRemains = HarmonyConflictService.HasOwner(gate.Target, Launch.PluginGuid);
             if (!ownerRemains)
             {
                 gate.MarkUninstalled();
@@ -409,7 +409,7 @@ namespace RalsaLia.Core
         private static void SynchronizeObservedInstallState(PatchRuntimeGate gate)
         {
             if (gate.Target == null) return;
-            bool owned = HarmonyConflictService.HasOwner(gate.Target, "brivovel.beldevio.GarsaTec");
+            bool owned = HarmonyConflictService.HasOwner(gate.Target, Launch.PluginGuid);
             if (owned && !gate.Installed) gate.MarkInstalled();
             else if (!owned && gate.Installed) gate.MarkUninstalled();
         }
