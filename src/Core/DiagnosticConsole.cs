@@ -382,7 +382,7 @@ namespace RalsaLia.Core
             Material[] materials;
             try { materials = Resources.FindObjectsOfTypeAll<Material>(); }
             catch (Exception e) { s.Append("scanUnavailable=").Append(e.GetType().Name); return s.ToString(); }
-            int total = 0, missingShader = 0, unsupported = 0, shadowName = 0,
+            int missingShader = 0, unsupported = 0, shadowName = 0,
                 shadowMissing = 0, shadowUnsupported = 0, samples = 0;
             for (int i = 0; i < materials.Length; i++)
             {

@@ -63,9 +63,8 @@ namespace RalsaLia.Patches.LightLodOptimizations
                 // method.
                 if (Launch.Settings != null && Launch.Settings.DisableOnForeignHarmonyPatches.Value)
                 {
-                    string owner;
                     if (Core.HarmonyConflictService.TryGetFirstForeignOwner(
-                            AccessTools.Method(typeof(LightLod), "UpdateLoop", Type.EmptyTypes), out owner))
+                            AccessTools.Method(typeof(LightLod), "UpdateLoop", Type.EmptyTypes), out _))
                         return false;
                 }
                 return true;
@@ -74,7 +73,7 @@ namespace RalsaLia.Patches.LightLodOptimizations
 
         private static bool OnEnablePrefix(LightLod __instance)
         {
-            if (!CanManage || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (!CanManage || __instance == null)
                 return true;
 
             LightLodScheduler.Register(__instance);
@@ -85,7 +84,7 @@ namespace RalsaLia.Patches.LightLodOptimizations
 
         private static bool OnDisablePrefix(LightLod __instance)
         {
-            if (!CanManage || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (!CanManage || __instance == null)
                 return true;
 
             LightLodScheduler.Unregister(__instance);
@@ -98,7 +97,7 @@ namespace RalsaLia.Patches.LightLodOptimizations
         /// </summary>
         private static bool OnDestroyPrefix(LightLod __instance)
         {
-            if ((UnityEngine.Object)__instance != (UnityEngine.Object)null
+            if (__instance != null
                 && destroyGate != null && destroyGate.Enabled)
                 LightLodScheduler.Unregister(__instance);
             return true;

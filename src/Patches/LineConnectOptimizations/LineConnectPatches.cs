@@ -37,14 +37,14 @@ namespace RalsaLia.Patches.LineConnectOptimizations
 
         private static bool Prefix(LineConnect __instance)
         {
-            if (gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (gate == null || !gate.Enabled || __instance == null)
                 return true;
 
             // Without a valid network view, the method is skipped only when the renderer is
             // already disabled.
-            if ((UnityEngine.Object)__instance.m_nview == (UnityEngine.Object)null || !__instance.m_nview.IsValid())
+            if (__instance.m_nview == null || !__instance.m_nview.IsValid())
             {
-                if ((UnityEngine.Object)__instance.m_lineRenderer != (UnityEngine.Object)null
+                if (__instance.m_lineRenderer != null
                     && !__instance.m_lineRenderer.enabled)
                 {
                     RuntimeStats.Inc(ref RuntimeStats.LineConnectSkips);
@@ -83,8 +83,8 @@ namespace RalsaLia.Patches.LineConnectOptimizations
         {
             // Harmony runs a postfix after a skipped original too; only a real run is recorded,
             // else every skip would push the recheck deadline further out.
-            if (!__runOriginal || gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null
-                || (UnityEngine.Object)__instance.m_nview == (UnityEngine.Object)null
+            if (!__runOriginal || gate == null || !gate.Enabled || __instance == null
+                || __instance.m_nview == null
                 || !__instance.m_nview.IsValid())
                 return;
 
@@ -96,13 +96,13 @@ namespace RalsaLia.Patches.LineConnectOptimizations
             // Only lines that hide when unconnected and are currently disabled qualify for
             // skipping.
             state.HiddenNoConnection = __instance.m_hideIfNoConnection
-                && (UnityEngine.Object)__instance.m_lineRenderer != (UnityEngine.Object)null
+                && __instance.m_lineRenderer != null
                 && !__instance.m_lineRenderer.enabled;
             state.Revision = zdo.DataRevision;
             // The deadline is 0.75 to 1 second ahead, offset by an instance phase so lines do not
             // refresh on the same frame.
             state.NextSafety = UnityEngine.Time.unscaledTime
-                + 1f * (0.75f + 0.25f * UpdateRateLimiter.Phase01Public(__instance.GetInstanceID()));
+                + (0.75f + 0.25f * UpdateRateLimiter.Phase01Public(__instance.GetInstanceID()));
         }
     }
 }

@@ -35,7 +35,7 @@ namespace RalsaLia.Patches.MaterialFaderOptimizations
 
         private static bool UpdatePrefix(MaterialFader __instance)
         {
-            if (updateGate == null || !updateGate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (updateGate == null || !updateGate.Enabled || __instance == null)
                 return true;
 
             // Never skip while any started fade target remains unfinished.

@@ -37,7 +37,7 @@ namespace RalsaLia.Patches.PrivateAreaOptimizations
 
         private static bool Prefix(PrivateArea __instance)
         {
-            if (gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (gate == null || !gate.Enabled || __instance == null)
                 return true;
 
             // This is set on every call, even skipped ones, so the flash stays available.

@@ -67,9 +67,9 @@ namespace RalsaLia.Patches.SmelterOptimizations
 
         private static bool Prefix(Smelter __instance)
         {
-            if (gate == null || !gate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (gate == null || !gate.Enabled || __instance == null)
                 return true;
-            if ((UnityEngine.Object)__instance.m_nview == (UnityEngine.Object)null || !__instance.m_nview.IsValid())
+            if (__instance.m_nview == null || !__instance.m_nview.IsValid())
                 return true;
 
             ZDO zdo = __instance.m_nview.GetZDO();

@@ -79,7 +79,7 @@ namespace RalsaLia.Patches.SmokeRendererOptimizations
 
         private static bool LateUpdatePrefix(SmokeRenderer __instance)
         {
-            if (lateGate == null || !lateGate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (lateGate == null || !lateGate.Enabled || __instance == null)
                 return true;
 
             State state = WeakStateStore<SmokeRenderer, State>.Get(__instance);
@@ -115,7 +115,7 @@ namespace RalsaLia.Patches.SmokeRendererOptimizations
 
         private static bool AddSmokeToChunkPrefix(SmokeRenderer __instance, Vector3Int chunk, Smoke smoke)
         {
-            if (addGate == null || !addGate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (addGate == null || !addGate.Enabled || __instance == null)
                 return true;
             if (!Launch.Settings.SmokeAdaptiveChunkBuffers.Value)
                 return true;
@@ -154,7 +154,7 @@ namespace RalsaLia.Patches.SmokeRendererOptimizations
 
         private static bool TransferSmokeBetweenChunksPrefix(SmokeRenderer __instance)
         {
-            if (transferGate == null || !transferGate.Enabled || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (transferGate == null || !transferGate.Enabled || __instance == null)
                 return true;
             if (!Launch.Settings.SmokeNoAllocChunkTransfers.Value)
                 return true;
