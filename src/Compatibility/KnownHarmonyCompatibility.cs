@@ -140,8 +140,8 @@ internal static class KnownHarmonyCompatibility
         // Each class of owner only records a reason and the decision is made after the loop, so a
         // later owner of the same class overwrites an earlier one's reason and the last one seen
         // is reported.
-        bool onePure = false;
-        string pureReason = null, delegateReason = null, conflictReason = null;
+        bool coexist = false;
+        string coexistReason = null, delegateReason = null, conflictReason = null;
         for (int i = 0; i < foreignOwners.Count; i++)
         {
             string owner = foreignOwners[i];
@@ -178,7 +178,7 @@ internal static class KnownHarmonyCompatibility
                 // Counts as coexisting only on the three station-range queries; on any other
                 // target the RuneRails GUID, which has the sibling prefix, falls through to the
                 // sibling branch and becomes a Delegate.
-                onePure = true; pureReason = "compatible RuneRails postfix composition";
+                coexist = true; coexistReason = "compatible RuneRails postfix composition";
             }
             else if (string.Equals(owner, ModCompatibility.AbsoluteOverhaulGuid, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(owner, ModCompatibility.MonsterMayhemGuid, StringComparison.OrdinalIgnoreCase))
@@ -206,9 +206,9 @@ internal static class KnownHarmonyCompatibility
             reason = delegateReason;
             return ForeignPatchDisposition.Delegate;
         }
-        if (onePure)
+        if (coexist)
         {
-            reason = pureReason;
+            reason = coexistReason;
             return ForeignPatchDisposition.Coexist;
         }
         return ForeignPatchDisposition.None;

@@ -7,7 +7,7 @@ namespace RalsaLia.Patches
     internal static class TerrainMeshCachePatches
     {
         private static PatchRuntimeGate rebuild;
-        private static PatchRuntimeGate awake;
+        private static PatchRuntimeGate enable;
         private static PatchRuntimeGate destroy;
 
         /// <summary>
@@ -18,7 +18,7 @@ namespace RalsaLia.Patches
         {
             get
             {
-                return rebuild != null && rebuild.Enabled && awake != null && awake.Enabled &&
+                return rebuild != null && rebuild.Enabled && enable != null && enable.Enabled &&
                        destroy != null && destroy.Enabled;
             }
         }
@@ -32,11 +32,11 @@ namespace RalsaLia.Patches
                 return;
             }
             var rebuildMethod = AccessTools.DeclaredMethod(typeof(Heightmap), "RebuildRenderMesh");
-            var awakeMethod = AccessTools.DeclaredMethod(typeof(Heightmap), "OnEnable");
+            var enableMethod = AccessTools.DeclaredMethod(typeof(Heightmap), "OnEnable");
             var destroyMethod = AccessTools.DeclaredMethod(typeof(Heightmap), "OnDestroy");
             // All three methods must exist, since restoring depends on enable and destroy
             // tracking.
-            if (rebuildMethod == null || awakeMethod == null || destroyMethod == null)
+            if (rebuildMethod == null || enableMethod == null || destroyMethod == null)
             {
                 Launch.LogWarning("Terrain cache unavailable: required lifecycle method missing; vanilla retained.");
                 return;
@@ -45,7 +45,7 @@ namespace RalsaLia.Patches
                 AccessTools.Method(typeof(TerrainMeshCachePatches), nameof(RebuildPrefix)),
                 AccessTools.Method(typeof(TerrainMeshCachePatches), nameof(RebuildPostfix)),
                 Launch.Settings.TerrainMeshCache, true);
-            awake = installer.Install("Terrain cache loaded-zone tracking", awakeMethod,
+            enable = installer.Install("Terrain cache loaded-zone tracking", enableMethod,
                 null, AccessTools.Method(typeof(TerrainMeshCachePatches), nameof(EnablePostfix)),
                 Launch.Settings.TerrainMeshCache, true);
             destroy = installer.Install("Terrain cache unload tracking", destroyMethod,
@@ -58,7 +58,7 @@ namespace RalsaLia.Patches
             __state = false;
             // A restore happens only while all three gates are enabled, so tracking is current
             // whenever the cache is used.
-            if (rebuild == null || !rebuild.Enabled || awake == null || !awake.Enabled ||
+            if (rebuild == null || !rebuild.Enabled || enable == null || !enable.Enabled ||
                 destroy == null || !destroy.Enabled) return true;
             __state = TerrainMeshCacheService.TryRestore(__instance);
             // True means the mesh was restored and the vanilla rebuild is skipped; the postfix
@@ -74,7 +74,7 @@ namespace RalsaLia.Patches
 
         private static void EnablePostfix(Heightmap __instance)
         {
-            if (awake != null && awake.Enabled) TerrainMeshCacheService.BecameLive(__instance);
+            if (enable != null && enable.Enabled) TerrainMeshCacheService.BecameLive(__instance);
         }
 
         private static void DestroyPostfix(Heightmap __instance)

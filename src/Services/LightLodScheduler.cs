@@ -229,7 +229,7 @@ namespace RalsaLia.Services
         {
             var referencePoint = Vector3.zero;
             var hasPoint = false;
-            var loggedPoint = false;
+            var pointFetched = false;
             // Inactive or disabled lights are skipped before StopCoroutine, so they keep their
             // vanilla loop.
             foreach (var lod in LightLod.m_lights)
@@ -247,10 +247,10 @@ namespace RalsaLia.Services
                 }
                 // The reference point is fetched once, only when at least one light qualifies, and
                 // all new entries share it.
-                if (!loggedPoint)
+                if (!pointFetched)
                 {
                     hasPoint = TryGetReferencePoint(out referencePoint);
-                    loggedPoint = true;
+                    pointFetched = true;
                 }
                 AddEntry(lod, id, hasPoint, referencePoint);
             }

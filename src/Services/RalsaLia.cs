@@ -80,10 +80,10 @@ namespace RalsaLia.Services {
                 if (changed.Count > 0 || processed.Count > 0) Restore();
                 return;
             }
-            string config_prefabs = config.GpuInstancingPrefabs.Value ?? ""; string config_mats = config.GpuInstancingMaterials.Value ?? "";
+            string configPrefabs = config.GpuInstancingPrefabs.Value ?? ""; string configMaterials = config.GpuInstancingMaterials.Value ?? "";
             // Restore runs before the lists are replaced, so materials enabled under the old
             // allowlist are reverted rather than forgotten.
-            if (config_prefabs != lastPrefabList || config_mats != lastMaterialList) { Restore(); lastPrefabList = config_prefabs; lastMaterialList = config_mats; prefabs = Parse(config_prefabs); materials.Clear(); foreach (var s in Parse(config_mats)) materials.Add(s); cursor = 0; }
+            if (configPrefabs != lastPrefabList || configMaterials != lastMaterialList) { Restore(); lastPrefabList = configPrefabs; lastMaterialList = configMaterials; prefabs = Parse(configPrefabs); materials.Clear(); foreach (var s in Parse(configMaterials)) materials.Add(s); cursor = 0; }
             // The scene comparison and Restore come before the null check, so leaving the world
             // also reverts the materials.
             var current = ZNetScene.instance; if (!ReferenceEquals(scene, current)) { Restore(); scene = current; } if (current == null) return; if (prefabs.Length == 0 || materials.Count == 0) return;

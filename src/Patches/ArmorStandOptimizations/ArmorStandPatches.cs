@@ -138,21 +138,21 @@ namespace RalsaLia.Patches.ArmorStandOptimizations
             // beyond 1600 squared units.
             var distance = __instance.m_clothSimLodDistance * QualitySettings.lodBias;
             var delta = Player.m_localPlayer.transform.position - __instance.transform.position;
-            var wasLodded = delta.sqrMagnitude > distance * distance;
+            var lodded = delta.sqrMagnitude > distance * distance;
             // Cloth components are toggled only when the LOD state flips, which keeps per-stand
             // writes off every due tick.
-            if (__instance.m_clothLodded == wasLodded)
+            if (__instance.m_clothLodded == lodded)
             {
                 return false;
             }
 
-            __instance.m_clothLodded = wasLodded;
+            __instance.m_clothLodded = lodded;
             for (int i = 0; i < __instance.m_cloths.Length; i++)
             {
                 var cloth = __instance.m_cloths[i];
                 if (cloth != null)
                 {
-                    cloth.enabled = !wasLodded;
+                    cloth.enabled = !lodded;
                 }
             }
 

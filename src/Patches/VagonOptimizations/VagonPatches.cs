@@ -84,11 +84,11 @@ namespace RalsaLia.Patches.VagonOptimizations
                 return true;
             if (RequiresVanillaVehicleFlow(__instance)) return true;
             bool hasAttachmentInput = __instance.m_attachJoin != null;
-            bool hasTetherGeometry = __instance.m_lineRenderer != null &&
+            bool tetherHidden = __instance.m_lineRenderer != null &&
                                      !__instance.m_lineRenderer.enabled;
             // Skipping is allowed only when nothing is attached and the line is already hidden;
             // otherwise vanilla has to keep the tether drawn.
-            if (!hasAttachmentInput && hasTetherGeometry)
+            if (!hasAttachmentInput && tetherHidden)
             {
                 var tether = WeakStateStore<Vagon, TetherState>.Get(__instance);
                 if (tether.Epoch != tetherGate.Epoch)

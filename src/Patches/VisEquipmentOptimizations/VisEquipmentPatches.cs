@@ -277,11 +277,11 @@ namespace RalsaLia.Patches.VisEquipmentOptimizations
             int modelIndex = zdo.GetInt(ZDOVars.s_modelIndex, __instance.m_modelIndex);
             // A changed beard or hair object or a changed model swaps materials, so colours must
             // be applied again even when the ZDO is unchanged.
-            bool materialContext = state.BeardInstanceId == beardInstance &&
+            bool sameMaterialContext = state.BeardInstanceId == beardInstance &&
                 state.HairInstanceId == hairInstance &&
                 state.ModelIndex == modelIndex;
             if (state.HasColors && state.ColorRevision == revision &&
-                materialContext && now < state.ColorSafetyRefresh)
+                sameMaterialContext && now < state.ColorSafetyRefresh)
             {
                 RuntimeStats.Inc(ref RuntimeStats.VisEquipmentColorSkips);
                 return false;
@@ -291,7 +291,7 @@ namespace RalsaLia.Patches.VisEquipmentOptimizations
             Vector3 hair = zdo.GetVec3(ZDOVars.s_hairColor, Vector3.one);
             // A revision bump from some other data with the same colours only moves the stored
             // revision forward and skips.
-            if (state.HasColors && materialContext && state.SkinColor == skin &&
+            if (state.HasColors && sameMaterialContext && state.SkinColor == skin &&
                 state.HairColor == hair && now < state.ColorSafetyRefresh)
             {
                 state.ColorRevision = revision;
