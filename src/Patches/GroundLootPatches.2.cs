@@ -1,151 +1,163 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Reflection.Emit;
+using RalsaLia.Core;
 using HarmonyLib;
 using UnityEngine;
-using RalsaLia.Core;
 
-namespace RalsaLia.Patches;
-
-internal static class GroundLootPatches
+namespace RalsaLia.Patches
 {
-    private static PatchRuntimeGate gate;
-    private static readonly Collider[] Empty = new Collider[0];
-    /// <summary>
-    /// The query buffer grows by doubling up to 1024 and is shared by all calls.
-    /// </summary>
-    private static Collider[] queryBuffer = new Collider[64];
-    /// <summary>
-    /// There is one exact-length array per hit count, because the caller iterates the whole
-    /// returned array. At most 32 sizes are kept.
-    /// </summary>
-    private static readonly Dictionary<int, Collider[]> resultArrays = new Dictionary<int, Collider[]>();
-    private static Collider[] activeResult;
-    private static int nestingDepth;
-
-    private const int MaxNonAllocCount = 1024;
-    private const int MaxCachedSizes = 32;
-
-    internal static void Install(PatchInstaller installer)
+    internal static class GroundLootPatches
     {
-        MethodInfo target = AccessTools.Method(typeof(ItemDrop), "AutoStackItems", Type.EmptyTypes);
-        gate = installer.Install("ItemDrop.AutoStackItems NonAlloc physics query", target,
-            AccessTools.Method(typeof(GroundLootPatches), "BeforeAutoStack"),
-            AccessTools.Method(typeof(GroundLootPatches), "AfterAutoStack"),
-            Launch.Settings.GroundLootNonAlloc, true, false,
-            AccessTools.Method(typeof(GroundLootPatches), "ReplaceQuery"));
-    }
+        private static PatchRuntimeGate gate;
+        /// <summary>
+        /// Shared buffer that doubles from 64 up to MaxNonAllocCount.
+        /// </summary>
+        private static Collider[] queryBuffer = new Collider[64];
+        /// <summary>
+        /// One reusable result array per hit count, at most MaxCachedSizes of them. A returned
+        /// array is cleared when the outer AutoStackItems call ends.
+        /// </summary>
+        private static readonly Dictionary<int, Collider[]> resultArrays = new Dictionary<int, Collider[]>();
+        private static readonly Collider[] Empty = new Collider[0];
+        private static Collider[] activeResult;
+        /// <summary>
+        /// Counts active AutoStackItems frames. Only depth 1 uses the shared arrays.
+        /// </summary>
+        private static int nestingDepth;
+        private const int MaxNonAllocCount = 1024;
+        private const int MaxCachedSizes = 32;
 
-    private static IEnumerable<CodeInstruction> ReplaceQuery(IEnumerable<CodeInstruction> source)
-    {
-        List<CodeInstruction> code = new List<CodeInstruction>(source);
-        MethodInfo original = AccessTools.Method(typeof(Physics), "OverlapSphere", new[] { typeof(Vector3), typeof(float), typeof(int) });
-        MethodInfo replacement = AccessTools.Method(typeof(GroundLootPatches), "CachedOverlapSphere");
-        if (original == null || replacement == null) throw new InvalidOperationException("Physics overload or replacement method unavailable");
-
-        int matches = 0;
-        for (int i = 0; i < code.Count; i++) if (code[i].Calls(original)) matches++;
-        // The patch demands exactly one matching call, so any other method body aborts the patch
-        // rather than rewriting it blindly.
-        if (matches != 1) throw new InvalidOperationException("AutoStackItems query IL is not the audited 3-argument OverlapSphere pattern (matches=" + matches + ")");
-
-        for (int i = 0; i < code.Count; i++)
+        internal static void Install(PatchInstaller installer)
         {
-            if (!code[i].Calls(original)) continue;
-            code[i].opcode = OpCodes.Call;
-            code[i].operand = replacement;
+            var method = AccessTools.Method(typeof(ItemDrop), "AutoStackItems", Type.EmptyTypes);
+            gate = installer.Install("ItemDrop.AutoStackItems NonAlloc physics query", method,
+                AccessTools.Method(typeof(GroundLootPatches), "BeforeAutoStack"),
+                null, Launch.Settings.GroundLootNonAlloc, true, false,
+                AccessTools.Method(typeof(GroundLootPatches), "ReplaceQuery"),
+                AccessTools.Method(typeof(GroundLootPatches), "AfterAutoStack"));
         }
-        return code;
-    }
 
-    private static void BeforeAutoStack()
-    {
-        nestingDepth++;
-    }
-
-    private static Collider[] CachedOverlapSphere(Vector3 position, float radius, int mask)
-    {
-        // The reused array is handed out only for the outermost AutoStackItems call and only once
-        // per call. Nested or repeated queries allocate.
-        if (gate == null || !gate.Enabled || nestingDepth != 1 || activeResult != null)
-            return Physics.OverlapSphere(position, radius, mask);
-
-        try
+        // Replaces the single allocating Physics.OverlapSphere(Vector3, float, int)
+        // call in AutoStackItems with a buffer-reusing equivalent.
+        private static IEnumerable<CodeInstruction> ReplaceQuery(IEnumerable<CodeInstruction> source)
         {
-            int count;
-            while (true)
+            var instructions = new List<CodeInstruction>(source);
+            var overlap = AccessTools.Method(typeof(Physics), nameof(Physics.OverlapSphere),
+                new[] { typeof(Vector3), typeof(float), typeof(int) });
+            var replacement = AccessTools.Method(typeof(GroundLootPatches), nameof(CachedOverlapSphere));
+            if (overlap == null || replacement == null)
+                throw new InvalidOperationException("Physics overload or replacement method unavailable");
+            var matches = 0;
+            for (var i = 0; i < instructions.Count; i++)
+                if (instructions[i].Calls(overlap)) matches++;
+            // Exactly one call site is accepted. Any other count throws rather than rewriting IL
+            // of an unchecked shape.
+            if (matches != 1)
+                throw new InvalidOperationException("AutoStackItems query IL is not the audited 3-argument OverlapSphere pattern (matches=" + matches + ")");
+            for (var i = 0; i < instructions.Count; i++)
             {
-                count = Physics.OverlapSphereNonAlloc(position, radius, queryBuffer, mask);
-                // A count equal to the buffer length may mean it was truncated, so the buffer
-                // grows and the query repeats.
-                if (count < queryBuffer.Length) break;
-                if (queryBuffer.Length >= MaxNonAllocCount)
-                {
-                    // The buffer is cleared before every return so it holds no stale Collider
-                    // references.
-                    Array.Clear(queryBuffer, 0, count);
-                    return Physics.OverlapSphere(position, radius, mask);
-                }
-                queryBuffer = new Collider[Math.Min(queryBuffer.Length * 2, MaxNonAllocCount)];
+                if (!instructions[i].Calls(overlap)) continue;
+                // The replacement takes the same arguments and returns the same type, so the
+                // evaluation stack is unchanged.
+                instructions[i].opcode = OpCodes.Call;
+                instructions[i].operand = replacement;
             }
-
-            if (count == 0)
-            {
-                return Empty;
-            }
-
-            if (!resultArrays.TryGetValue(count, out Collider[] cached))
-            {
-                if (resultArrays.Count >= MaxCachedSizes)
-                {
-                    Array.Clear(queryBuffer, 0, count);
-                    return Physics.OverlapSphere(position, radius, mask);
-                }
-                cached = new Collider[count];
-                resultArrays.Add(count, cached);
-            }
-            Array.Copy(queryBuffer, cached, count);
-            Array.Clear(queryBuffer, 0, count);
-            // activeResult marks the array as lent out until AfterAutoStack clears it.
-            activeResult = cached;
-            RuntimeStats.Inc(ref RuntimeStats.GroundLootQueriesReused);
-            return cached;
+            return instructions;
         }
-        catch
+
+        /// <summary>
+        /// Paired with AfterAutoStack, which runs as a finalizer and decrements even when the
+        /// original throws.
+        /// </summary>
+        private static void BeforeAutoStack() { nestingDepth++; }
+
+        private static Collider[] CachedOverlapSphere(Vector3 position, float radius, int mask)
         {
-            // On failure, release any reused result and fall back to the allocating query.
+            // A nested call (one already inside an AutoStackItems pass) falls back to
+            // the allocating overload rather than risk clearing the outer call's buffer.
+            if (gate == null || !gate.Enabled || nestingDepth != 1 || activeResult != null)
+                return Physics.OverlapSphere(position, radius, mask);
+            try
+            {
+                int count;
+                while (true)
+                {
+                    count = Physics.OverlapSphereNonAlloc(position, radius, queryBuffer, mask);
+                    // A full buffer may be truncated, so it grows and the query repeats (64, then
+                    // 128, and so on).
+                    if (count < queryBuffer.Length) break;
+                    if (queryBuffer.Length >= MaxNonAllocCount)
+                    {
+                        // At the cap, the written slots are cleared and the allocating overload
+                        // answers instead.
+                        Array.Clear(queryBuffer, 0, count);
+                        return Physics.OverlapSphere(position, radius, mask);
+                    }
+                    queryBuffer = new Collider[Math.Min(queryBuffer.Length * 2, MaxNonAllocCount)];
+                }
+                // One shared zero-length array serves every empty result.
+                if (count == 0) return Empty;
+                // Cache one array per distinct returned length so the caller always
+                // receives an array of exactly the hit count.
+                if (!resultArrays.TryGetValue(count, out var cached))
+                {
+                    // Once MaxCachedSizes lengths are cached, new lengths fall back to allocation
+                    // instead of growing the cache.
+                    if (resultArrays.Count >= MaxCachedSizes)
+                    {
+                        Array.Clear(queryBuffer, 0, count);
+                        return Physics.OverlapSphere(position, radius, mask);
+                    }
+                    cached = new Collider[count];
+                    resultArrays.Add(count, cached);
+                }
+                Array.Copy(queryBuffer, cached, count);
+                // Drop references promptly.
+                Array.Clear(queryBuffer, 0, count);
+                // Marks the array as in use so a second query in the same pass falls back.
+                activeResult = cached;
+                RuntimeStats.Inc(ref RuntimeStats.GroundLootQueriesReused);
+                return cached;
+            }
+            catch
+            {
+                // A failed query must not leak the partially filled shared buffer
+                // into an unrelated query.
+                if (activeResult != null)
+                {
+                    Array.Clear(activeResult, 0, activeResult.Length);
+                    activeResult = null;
+                }
+                return Physics.OverlapSphere(position, radius, mask);
+            }
+        }
+
+        private static Exception AfterAutoStack(Exception __exception)
+        {
+            // Depth never drops below zero.
+            if (nestingDepth <= 0) return __exception;
+            if (nestingDepth == 1 && activeResult != null)
+            {
+                Array.Clear(activeResult, 0, activeResult.Length);
+                activeResult = null;
+            }
+            nestingDepth--;
+            // Returning the exception unchanged lets Harmony rethrow it.
+            return __exception;
+        }
+
+        internal static void Shutdown()
+        {
             if (activeResult != null)
             {
                 Array.Clear(activeResult, 0, activeResult.Length);
                 activeResult = null;
             }
-            return Physics.OverlapSphere(position, radius, mask);
+            nestingDepth = 0;
+            resultArrays.Clear();
+            // The buffer goes back to its starting size of 64.
+            queryBuffer = new Collider[64];
         }
-    }
-
-    private static void AfterAutoStack()
-    {
-        if (nestingDepth <= 0) return;
-        // The shared array is released only when the outermost call unwinds.
-        if (nestingDepth == 1 && activeResult != null)
-        {
-            Array.Clear(activeResult, 0, activeResult.Length);
-            activeResult = null;
-        }
-        nestingDepth--;
-    }
-
-    internal static void Shutdown()
-    {
-        if (activeResult != null)
-        {
-            Array.Clear(activeResult, 0, activeResult.Length);
-            activeResult = null;
-        }
-        nestingDepth = 0;
-        resultArrays.Clear();
-        // Shutdown returns the buffer to its starting size of 64.
-        queryBuffer = new Collider[64];
     }
 }
