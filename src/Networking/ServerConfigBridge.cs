@@ -32,7 +32,7 @@ namespace RalsaLia.Networking
         {
             // Reporting before Initialize is treated as a usage error rather than ignored.
             if (sync == null) throw new InvalidOperationException("ServerSync not initialized");
-            Launch.LogInfo("Bundled ServerSync: " + count + " BVO settings registered (including server lock), ModRequired=true, minimum version=0.2.11.");
+            Launch.LogInfo("Bundled ServerSync: " + count + " BVO settings registered (including server lock), ModRequired=true, minimum version=" + sync.MinimumRequiredVersion + ".");
         }
     }
 }
