@@ -116,18 +116,18 @@ namespace UnityEngine
             if (value == selfActive) return;
             var all = GetComponentsInChildren<Component>(true);
             var before = new bool[all.Length];
-            for (int i = 0; i < all.Length; i++) before[i] = Live(all[i]);
+            for (int i = 0; i < all.Length; i++) before[i] = ActiveAndEnabled(all[i]);
             selfActive = value;
             for (int i = 0; i < all.Length; i++)
             {
                 var c = all[i];
                 if (c.gameObject.activeInHierarchy) c.Wake();
-                bool after = Live(c);
+                bool after = ActiveAndEnabled(c);
                 if (before[i] != after) c.Call(after ? "OnEnable" : "OnDisable");
             }
         }
 
-        private static bool Live(Component c) => c is Behaviour b && b.enabled && b.gameObject.activeInHierarchy;
+        private static bool ActiveAndEnabled(Component c) => c is Behaviour b && b.enabled && b.gameObject.activeInHierarchy;
 
         /// <summary>Adds a component; a behaviour gets Awake and, while active, OnEnable, as in Unity.</summary>
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
